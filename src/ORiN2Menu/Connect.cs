@@ -57,7 +57,7 @@ namespace ORiN2Menu
 		{
 			m_strORiN2Path = "";
 			m_iORiN2Level = 0;
-			m_status = vsCommandStatus.vsCommandStatusSupported + vsCommandStatus.vsCommandStatusLatched;
+			m_status = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusLatched;
 			m_MenuList = new ArrayList();
 		}
 
@@ -117,7 +117,7 @@ namespace ORiN2Menu
 
 				if (m_strORiN2Path != null)
 				{	// ORiN2のディレクトリ確定後、有効にする
-					m_status = vsCommandStatus.vsCommandStatusSupported + vsCommandStatus.vsCommandStatusEnabled;
+					m_status = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 				}
 			}
 
@@ -221,7 +221,7 @@ namespace ORiN2Menu
 		{
 			// マニフェストファイルが存在する場所を探す
 			string strManifestPath = Assembly.GetExecutingAssembly().Location;
-			strManifestPath = Path.GetDirectoryName(strManifestPath) + @"\ORiN2Menu.xml";
+			strManifestPath = Path.Combine(Path.GetDirectoryName(strManifestPath), "ORiN2Menu.xml");
 
 			if (!File.Exists(strManifestPath))
 			{
@@ -288,7 +288,7 @@ namespace ORiN2Menu
 				if (Int32.TryParse(strNum, out iNum))
 				{
 					MyMenu SelMenu = (MyMenu)m_MenuList[iNum];
-					Process.Start(
+					System.Diagnostics.Process.Start(
 						(SelMenu.ShowLevel == -1 ? "" : m_strORiN2Path)
 						 + SelMenu.Path, SelMenu.Args);
 					handled = true;
