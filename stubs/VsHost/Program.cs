@@ -48,8 +48,8 @@ namespace VsHost
 		// each popup of the menu bar, then its buttons
 		static IEnumerable<VsObject> Controls(DTE2 ide)
 		{
-			foreach (VsObject popup in VsObject.ControlsOf(VsObject.Of(ide.CommandBars).Items["MenuBar"]))
-				foreach (VsObject control in VsObject.ControlsOf(popup.Values["CommandBar"]).Prepend(popup))
+			foreach (VsObject popup in VsObject.ControlsOf(VsObject.Of(ide.CommandBars).Items["MenuBar"]).Controls)
+				foreach (VsObject control in VsObject.ControlsOf(popup.Values["CommandBar"]).Controls.Prepend(popup))
 					yield return control;
 		}
 

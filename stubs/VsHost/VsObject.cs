@@ -34,12 +34,14 @@ namespace VsHost
 		public static DTE2 NewIde(int localeID)
 		{
 			CommandBars bars = Make<CommandBars>();
-			Of(bars).Items["MenuBar"] = Make<CommandBar>("Controls", Make<CommandBarControls>());
+			Of(bars).Items["MenuBar"] = NewBar();
 			return Make<DTE2>("LocaleID", localeID, "CommandBars", bars, "Commands", Make<Commands2>());
 		}
 
-		// the controls of the IDE's menu bar, or of a popup's bar
-		public static List<VsObject> ControlsOf(object bar) => Of(Of(bar).Values["Controls"]).Controls;
+		static CommandBar NewBar() => Make<CommandBar>("Controls", Make<CommandBarControls>());
+
+		// the CommandBarControls of the IDE's menu bar, or of a popup's bar
+		public static VsObject ControlsOf(object bar) => Of(Of(bar).Values["Controls"]);
 
 		public override IMessage Invoke(IMessage msg)
 		{
@@ -67,7 +69,7 @@ namespace VsHost
 					return Controls.Count;
 				case "Add":	// CommandBarControls.Add(type, id, parameter, before, temporary)
 					return Insert((MsoControlType)args[0] == MsoControlType.msoControlPopup
-						? (object)Make<CommandBarPopup>("CommandBar", Make<CommandBar>("Controls", Make<CommandBarControls>()))
+						? (object)Make<CommandBarPopup>("CommandBar", NewBar())
 						: Make<CommandBarButton>(), args[3]);
 				case "AddNamedCommand2":	// (addIn, name, buttonText, tooltip, ...): full name is ProgID.name
 					string fullName = Of(args[0]).Values["ProgID"] + "." + args[1];
@@ -75,7 +77,7 @@ namespace VsHost
 						throw new ArgumentException("Command " + fullName + " already exists.");
 					return Items[fullName] = Make<Command>("Name", fullName, "ButtonText", args[2]);
 				case "AddControl":	// Command.AddControl(bar, position)
-					return Of(Of(args[0]).Values["Controls"]).Insert(Make<CommandBarButton>("Caption", Values["ButtonText"], "Command", Values["Name"]), args[1]);
+					return ControlsOf(args[0]).Insert(Make<CommandBarButton>("Caption", Values["ButtonText"], "Command", Values["Name"]), args[1]);
 				case "Delete":
 					owner.Controls.Remove(this);
 					return null;
