@@ -87,7 +87,7 @@ namespace ORiN2Menu
 			{
 				m_strORiN2Path = (string)regkey.GetValue("TargetDir");		// ORiN2のインストールディレクトリ取得
 				int iLcid = _applicationObject.LocaleID;					// VisualStudioが日本語かどうか
-				string strProd = (string)regkey.GetValue("ProductType");	// ORiN2(Reg)から提供している製品かどうかを読み出し
+				string strProd = (string)regkey.GetValue("ProductType", "");	// ORiN2(Reg)から提供している製品かどうかを読み出し
 
 				if (strProd.CompareTo("Runtime") == 0)
 				{	// ランタイム

@@ -37,7 +37,8 @@ namespace ORiN2Menu.Tests
 			if (productType != null)
 			{
 				RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"Software\ORiN2SDK");
-				key.SetValue("ProductType", productType);
+				if (productType != "")
+					key.SetValue("ProductType", productType);
 				if (withTargetDir)
 					key.SetValue("TargetDir", targetDir);
 				key.Close();
@@ -63,6 +64,7 @@ namespace ORiN2Menu.Tests
 		[InlineData("Runtime_Utilities", 127, 10, "rtutl_en")]
 		[InlineData(Sdk, 127, 10, "sdk_en")]
 		[InlineData("VALDERIA", 1041, 7, "valderia_ja")]
+		[InlineData("", 127, 7, "valderia_en")]
 		public void LoadShowsTheProductsEntriesAndDocumentInTheIdesLanguage(string productType, int localeID, int buttons, string document)
 		{
 			ide = VsObject.NewIde(localeID);
